@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Sign.Views.Rider;
 using Sign.Services;
 
 namespace Sign.Views.DocProcess

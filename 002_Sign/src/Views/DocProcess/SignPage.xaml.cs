@@ -1,5 +1,4 @@
 using Sign.Services;
-using Sign.Views.Docs;
 using SignaturePad.Forms;
 using System;
 using System.IO;
