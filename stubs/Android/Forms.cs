@@ -25,7 +25,7 @@ namespace Xamarin.Forms.Platform.Android
 
         public MainLoop() { Current = this; }
 
-        public static MainLoop Current { get; private set; }
+        public static new MainLoop Current { get; private set; }
 
         public Thread Thread { get; private set; }
 

@@ -168,7 +168,7 @@ namespace Sign.Server
                     context.Response.ContentType = "application/pdf";
                     context.Response.OutputStream.Write(File.ReadAllBytes(file));
                     context.Response.Close();
-                    Console.WriteLine($"GET {path} 200");
+                    Report($"GET {path} 200");
                     return;
                 }
                 if (!path.StartsWith("/v1/") && !staging)
@@ -181,12 +181,22 @@ namespace Sign.Server
             {
                 (status, answer) = (404, new { errorMessage = "Nicht gefunden" });
             }
-            Console.WriteLine($"{context.Request.HttpMethod} {path} {status}" + (staging ? " (staging)" : ""));
+            Report($"{context.Request.HttpMethod} {path} {status}" + (staging ? " (staging)" : ""));
             var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(bytes);
             context.Response.Close();
+        }
+
+        /// <summary>Each request answered, as the console shows it.</summary>
+        public List<string> Requests { get; } = new List<string>();
+
+        void Report(string request)
+        {
+            lock (Requests)
+                Requests.Add(request);
+            Console.WriteLine(request);
         }
 
         AuthResponse IssueToken(Customer customer, string user, string hardwareId)
