@@ -125,8 +125,8 @@ namespace Sign.Tests
 
         public void Dispose()
         {
-            loop.Quit();
-            thread.Join();
+            loop?.Quit();
+            thread?.Join();
         }
     }
 }
