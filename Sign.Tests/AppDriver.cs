@@ -4,7 +4,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Reflection;
 using Android.Content;
+using Azure.Messaging.ServiceBus;
+using Sign.Services;
+using Sign.Views;
+using Xamarin.Forms;
 using Sign.Droid;
 using Sign.Server;
 using Xamarin.Essentials;
@@ -61,6 +66,8 @@ namespace Sign.Tests
         /// <summary>Starts the app again, as after quitting it; with a URI as an app link.</summary>
         public void Start(string link = null)
         {
+            if (loop != null)
+                Run(EndProcess);
             loop?.Quit();
             thread?.Join();
             loop = new MainLoop();
@@ -68,6 +75,23 @@ namespace Sign.Tests
             loop.Post(() => Activity.PerformCreate(null));
             thread = new Thread(loop.Run) { IsBackground = true };
             thread.Start();
+        }
+
+        /// <summary>
+        /// As Android ends the app's process: the main page's bus client closes and nothing of the
+        /// old page reconnects.
+        /// </summary>
+        static int EndProcess()
+        {
+            if (Application.Current.MainPage is NavigationPage navigation && navigation.RootPage is MainPage page)
+            {
+                var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(MainPage).GetField("blnConnected", flags).SetValue(page, false);
+                var bus = typeof(MainPage).GetField("busProvider", flags).GetValue(page);
+                if (bus != null)
+                    ((ServiceBusClient)typeof(BusProvider).GetField("client", flags).GetValue(bus)).DisposeAsync();
+            }
+            return 0;
         }
 
         public T Run<T>(Func<T> action) => loop.Invoke(action);
@@ -88,6 +112,16 @@ namespace Sign.Tests
                 Thread.Sleep(100);
             }
             return screen;
+        }
+
+        public void WaitForRequest(string request, int count = 1)
+        {
+            var until = DateTime.Now.AddSeconds(30);
+            while (Run(() => Server.Requests.Count(r => r.StartsWith(request))) < count)
+            {
+                Assert.True(DateTime.Now < until, "Keine Anfrage " + request);
+                Thread.Sleep(100);
+            }
         }
 
         /// <summary>Number of the first screen line that holds the text.</summary>
@@ -121,6 +155,19 @@ namespace Sign.Tests
             app.WaitFor("Pad verbunden");
             Thread.Sleep(1000);
             return app;
+        }
+
+        /// <summary>Goes through a job without consents and privacy signature, sends it and closes.</summary>
+        public void CompleteProcess(string signee)
+        {
+            WaitFor("Unterschrift von " + signee);
+            Tap("[Beginnen]");
+            WaitFor("=== Dokument prüfen");
+            Tap("[Nächster Schritt]");
+            Sign();
+            Tap("[Nächster Schritt]");
+            Tap("[Fertigstellen]");
+            Tap("[Beenden]");
         }
 
         public void Dispose()

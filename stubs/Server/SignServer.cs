@@ -136,7 +136,8 @@ namespace Sign.Server
                 return jobs.FirstOrDefault(j => j.JobId == jobId);
         }
 
-        SignServiceBusMessage NextMessage(Job job)
+        /// <summary>The bus message of the job's next unsigned signature, null when all are signed.</summary>
+        public SignServiceBusMessage NextMessage(Job job)
         {
             var next = job.Signatures.FirstOrDefault(s => !s.Signature.Signed);
             if (next.Signature == null)
