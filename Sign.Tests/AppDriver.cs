@@ -157,8 +157,8 @@ namespace Sign.Tests
             return app;
         }
 
-        /// <summary>Goes through a job without consents and privacy signature, sends it and closes.</summary>
-        public void CompleteProcess(string signee)
+        /// <summary>Goes through a job without consents and privacy signature and sends it.</summary>
+        public void SignDocument(string signee)
         {
             WaitFor("Unterschrift von " + signee);
             Tap("[Beginnen]");
@@ -167,6 +167,11 @@ namespace Sign.Tests
             Sign();
             Tap("[Nächster Schritt]");
             Tap("[Fertigstellen]");
+        }
+
+        public void CompleteProcess(string signee)
+        {
+            SignDocument(signee);
             Tap("[Beenden]");
         }
 
