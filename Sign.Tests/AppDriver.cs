@@ -66,15 +66,22 @@ namespace Sign.Tests
         /// <summary>Starts the app again, as after quitting it; with a URI as an app link.</summary>
         public void Start(string link = null)
         {
-            if (loop != null)
-                Run(EndProcess);
-            loop?.Quit();
-            thread?.Join();
+            Quit();
             loop = new MainLoop();
             Activity = new MainActivity { Intent = link == null ? new Intent(Intent.ActionMain) : new Intent(Intent.ActionView, Android.Net.Uri.Parse(link)) };
             loop.Post(() => Activity.PerformCreate(null));
             thread = new Thread(loop.Run) { IsBackground = true };
             thread.Start();
+        }
+
+        public void Quit()
+        {
+            if (loop == null)
+                return;
+            Run(EndProcess);
+            loop.Quit();
+            thread.Join();
+            loop = null;
         }
 
         /// <summary>
@@ -152,7 +159,7 @@ namespace Sign.Tests
         {
             var app = new AppDriver();
             app.Login();
-            app.WaitFor("Pad verbunden");
+            app.WaitForRequest("GET /v1/unterschriften/connectionstring/");
             Thread.Sleep(1000);
             return app;
         }
@@ -175,10 +182,6 @@ namespace Sign.Tests
             Tap("[Beenden]");
         }
 
-        public void Dispose()
-        {
-            loop?.Quit();
-            thread?.Join();
-        }
+        public void Dispose() => Quit();
     }
 }

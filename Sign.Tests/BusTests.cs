@@ -32,6 +32,7 @@ namespace Sign.Tests
         public void OnlyExistingJobsOfThisPadOpenTheProcess()
         {
             using var app = AppDriver.Connected();
+            app.Quit();
             var other = app.Server.NextMessage(app.Server.CreateJob(AppDriver.Theorieraum, new[] { "Anna" }, false, false));
             app.Server.Broker.Publish("sign10001", AppDriver.Empfang, JsonConvert.SerializeObject(other));
             var deleted = app.Server.CreateJob(AppDriver.Empfang, new[] { "Bernd" }, false, false);
