@@ -182,6 +182,17 @@ namespace Sign.Tests
             Tap("[Beenden]");
         }
 
+        /// <summary>What the stand-ins print (shares, the browser) while the action runs.</summary>
+        public static string Printed(Action action)
+        {
+            var console = Console.Out;
+            var printed = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(printed));
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return printed.ToString();
+        }
+
         public void Dispose() => Quit();
     }
 }

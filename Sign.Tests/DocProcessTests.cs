@@ -92,6 +92,8 @@ namespace Sign.Tests
             app.Tap("[Fertigstellen]");
             var failed = app.WaitFor("Auftrag konnte nicht verarbeitet werden (Speicher voll)");
             Assert.Contains("[Zurück]", failed);
+            Assert.DoesNotContain("[Teilen]", AppDriver.Printed(() => { for (int i = 0; i < 4; i++) app.Tap("Auftrag konnte nicht"); }));
+            Assert.Contains("[Teilen] Protokoll: " + Path.Combine(app.DataDir, "cache", "log.txt"), AppDriver.Printed(() => app.Tap("Auftrag konnte nicht")));
 
             job.UploadError = null;
             app.Tap("[Fertigstellen]");
