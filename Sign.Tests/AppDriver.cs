@@ -143,12 +143,17 @@ namespace Sign.Tests
         public void Sign() { var n = Number("Unterschriftenfeld"); Run(s => s.Sign(n)); }
         public void Answer(string question, string answer) { WaitFor("! " + question); Run(s => s.Answer(answer)); }
 
-        /// <summary>Logs in and picks the pad of the branch.</summary>
-        public void Login(string user = User, string password = "geheim", string branch = "HH - Hamburg", string pad = "Empfang")
+        public void SubmitLogin(string user = User, string password = "geheim")
         {
             Type("E-Mail-Adresse", user);
             Type("Passwort", password);
             Tap("[Anmelden]");
+        }
+
+        /// <summary>Logs in and picks the pad of the branch.</summary>
+        public void Login(string user = User, string password = "geheim", string branch = "HH - Hamburg", string pad = "Empfang")
+        {
+            SubmitLogin(user, password);
             Answer("Filiale wählen", branch);
             Tap("> " + pad);
             WaitFor("=== " + pad);

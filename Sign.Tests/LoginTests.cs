@@ -12,9 +12,7 @@ namespace Sign.Tests
         public void LogInShowsVisibleBranchesAndThePadsOfTheChosenOne()
         {
             using var app = new AppDriver();
-            app.Type("E-Mail-Adresse", AppDriver.User);
-            app.Type("Passwort", "falsch");
-            app.Tap("[Anmelden]");
+            app.SubmitLogin(AppDriver.User, "falsch");
             app.Answer("Anmeldung fehlgeschlagen: E-Mail-Adresse oder Passwort falsch.", "OK");
             Assert.DoesNotContain("(deaktiviert)", app.Display);
 
@@ -32,9 +30,7 @@ namespace Sign.Tests
         public void CustomerWithOnlyHiddenBranchesGetsNoBranchAlert()
         {
             using var app = new AppDriver();
-            app.Type("E-Mail-Adresse", "buero@fahrschule-ohne-filiale.example");
-            app.Type("Passwort", "geheim");
-            app.Tap("[Anmelden]");
+            app.SubmitLogin("buero@fahrschule-ohne-filiale.example");
             app.WaitFor("! Keine Filiale vorhanden");
         }
 
@@ -42,9 +38,7 @@ namespace Sign.Tests
         public void UserNameWithAtSignLogsInAgainstStaging()
         {
             using var app = new AppDriver();
-            app.Type("E-Mail-Adresse", "@" + AppDriver.User);
-            app.Type("Passwort", "geheim");
-            app.Tap("[Anmelden]");
+            app.SubmitLogin("@" + AppDriver.User);
             app.WaitFor("! Filiale wählen");
             Assert.Contains("POST /staging/v1/auth 200 (staging)", app.Server.Requests);
             Assert.Equal(AppDriver.User, Preferences.Get("username", ""));
@@ -66,9 +60,7 @@ namespace Sign.Tests
         public void NewPadIsPromptedUntilItsNameIsNewAtTheBranch()
         {
             using var app = new AppDriver();
-            app.Type("E-Mail-Adresse", AppDriver.User);
-            app.Type("Passwort", "geheim");
-            app.Tap("[Anmelden]");
+            app.SubmitLogin();
             app.Answer("Filiale wählen", "HH - Hamburg");
             app.Tap("[Neues Pad zuordnen]");
             app.Answer("Neues Pad zuordnen: Name des neuen Pads:", "Abbrechen");
