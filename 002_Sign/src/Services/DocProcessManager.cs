@@ -75,7 +75,7 @@ namespace Sign.Services
 
             var pdfPath = Path.Combine(FileSystem.CacheDirectory, "document.pdf");
             await FileDownloader.DownloadAsync(message.FileUrl, pdfPath);
-            pngPath = Path.Combine(FileSystem.CacheDirectory, "document-" + Guid.NewGuid() + ".png");
+            pngPath = Path.Combine(FileSystem.CacheDirectory, "document.png");
             await Task.Run(() => DrawPages(pdfPath, pngPath));
         }
 
