@@ -85,11 +85,7 @@ namespace Sign.Tests
             using var app = AppDriver.Connected();
             var job = app.Server.CreateJob(AppDriver.Empfang, new[] { "Max" }, false, false);
             job.UploadError = "Speicher voll";
-            app.Tap("[Beginnen]");
-            app.Tap("[Nächster Schritt]");
-            app.Sign();
-            app.Tap("[Nächster Schritt]");
-            app.Tap("[Fertigstellen]");
+            app.SignDocument("Max");
             var failed = app.WaitFor("Auftrag konnte nicht verarbeitet werden (Speicher voll)");
             Assert.Contains("[Zurück]", failed);
             Assert.DoesNotContain("[Teilen]", AppDriver.Printed(() => { for (int i = 0; i < 4; i++) app.Tap("Auftrag konnte nicht"); }));
