@@ -51,14 +51,19 @@ namespace Sign.Droid.Services
             float top = height / 2 - resizedBitmap.Height / 2;
 
             canvas.DrawBitmap(resizedBitmap, left, top, null);
-            return _GetStreamFromBitmap(destImage);
+            using (destImage)
+            using (originalImage)
+            using (resizedBitmap)
+                return _GetStreamFromBitmap(destImage);
 		}
 
 		public Stream ResizeImage(Stream src, int maxWidth, int maxHeight)
 		{
 			var originalImage = BitmapFactory.DecodeStream(src);
 			var resizedBitmap = _ResizeImage(originalImage, maxWidth, maxHeight);
-			return _GetStreamFromBitmap(resizedBitmap);
+			using (originalImage)
+			using (resizedBitmap)
+				return _GetStreamFromBitmap(resizedBitmap);
 		}
 
 		private Stream _GetStreamFromBitmap(Bitmap src)
