@@ -87,9 +87,17 @@ namespace Sign.Tests
         }
 
         [Fact]
-        public void ReconnectsWhenTheBrokerComesBack()
+        public void ReconnectsAfterAFailedConnectionStringAndWhenTheBrokerComesBack()
         {
             using var app = AppDriver.Connected();
+            var token = Preferences.Get("token", "");
+            Preferences.Set("token", "ungueltig");
+            app.Start();
+            app.WaitForRequest("GET /v1/unterschriften/connectionstring/" + AppDriver.Empfang + " 401");
+            Preferences.Set("token", token);
+            app.WaitForRequest("GET /v1/unterschriften/connectionstring/" + AppDriver.Empfang + " 200", 2);
+            Thread.Sleep(1000);
+
             app.Server.Broker.Stop();
             app.WaitFor("Pad verbinden...");
             app.Server.Broker.Start();

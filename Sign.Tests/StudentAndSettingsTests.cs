@@ -82,7 +82,10 @@ namespace Sign.Tests
             Assert.Contains("[Teilen] Protokoll: " + log, AppDriver.Printed(() => app.Tap("[Übertragungsprotokoll]")));
             File.WriteAllText(queue, "[]");
             app.Tap("[Protokoll zurücksetzen]");
-            Assert.False(File.Exists(log) || File.Exists(queue));
+            Assert.False(File.Exists(log));
+            Assert.True(File.Exists(queue));
+            app.Tap("[Übertragungsprotokoll]");
+            app.Answer("Protokoll: Es ist kein Protokoll vorhanden.", "OK");
             app.Tap("[Schließen]");
             app.WaitFor("[Einstellungen]");
 
@@ -95,6 +98,7 @@ namespace Sign.Tests
             app.Answer("Pad zurücksetzen", "Zurücksetzen");
             app.WaitFor("=== Anmeldung ===");
             Assert.False(Preferences.ContainsKey("padId"));
+            Assert.False(File.Exists(queue));
         }
 
         [Fact]

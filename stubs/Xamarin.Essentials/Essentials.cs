@@ -116,11 +116,14 @@ namespace Xamarin.Essentials
         public ShareFile File { get; set; }
     }
 
-    /// <summary>Prints what the device would hand to another app.</summary>
+    /// <summary>Prints what the device would hand to another app; as on the device, a file that
+    /// isn't there can't be handed on.</summary>
     public static class Share
     {
         public static Task RequestAsync(ShareFileRequest request)
         {
+            if (!File.Exists(request.File?.FullPath))
+                throw new FileNotFoundException("Datei nicht gefunden", request.File?.FullPath);
             Console.WriteLine("[Teilen] " + request.Title + ": " + request.File?.FullPath);
             return Task.CompletedTask;
         }

@@ -62,7 +62,7 @@ namespace Sign.Views
         }
         protected override bool OnBackButtonPressed()
         {
-            Process.GetCurrentProcess().CloseMainWindow();
+            DependencyService.Get<IMinimizeAppService>().MinimizeApp();
             return true;
         }
         void UpdatePadName()
@@ -227,11 +227,13 @@ namespace Sign.Views
                     {
                         strConnectionString = await FSMOnline.Request<string>(FSMOnline.Methods.GET, "unterschriften/connectionstring/" + strSubscription);
                         strLastConnectionString = strConnectionString;
-                        lastConnectionStringObtained = DateTime.Now;
+                        // Only a string that came is cached, so a failed request is made again on the retry.
+                        if (!string.IsNullOrEmpty(strConnectionString))
+                            lastConnectionStringObtained = DateTime.Now;
                     }
 
-                    // An empty or missing string, including a cached empty one, leads to a retry
-                    // after four seconds instead of a bus connection.
+                    // An empty or missing string leads to a retry after four seconds instead of a
+                    // bus connection.
                     if (strConnectionString == null || strConnectionString.Length == 0)
                     {
                         await Task.Delay(4000);

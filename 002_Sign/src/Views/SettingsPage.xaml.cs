@@ -37,7 +37,7 @@ namespace Sign.Views
                 // Clearing all preferences also drops showLog and the staging flag, so the hidden
                 // buttons and test mode are off after the next login.
                 Preferences.Clear();
-                deleteLogFile();
+                deleteLogFile(true);
                 // The modal is popped before MainPage is replaced, so the login page becomes the
                 // new root.
                 Device.BeginInvokeOnMainThread(async() =>
@@ -54,11 +54,16 @@ namespace Sign.Views
             Navigation.PopModalAsync();
         }
         /// <summary>
-        /// Sharing a log file that does not exist is not guarded here.
+        /// A log file that does not exist, e.g. right after a reset, cannot be shared.
         /// </summary>
         async void ShowLogfile(object sender, EventArgs e)
         {
             string fileName = System.IO.Path.Combine(FileSystem.CacheDirectory, "log.txt");
+            if (!System.IO.File.Exists(fileName))
+            {
+                await DisplayAlert("Protokoll", "Es ist kein Protokoll vorhanden.", "OK");
+                return;
+            }
 
             await Share.RequestAsync(new ShareFileRequest
             {
@@ -68,7 +73,7 @@ namespace Sign.Views
 
         }
 
-        void deleteLogFile()
+        void deleteLogFile(bool deleteQueue)
         {
             // Failures are swallowed; a failed log delete skips the queue delete and the user gets
             // no notice.
@@ -81,7 +86,7 @@ namespace Sign.Views
                 }
 
                 string queueFileName = System.IO.Path.Combine(FileSystem.AppDataDirectory, "queue.json");
-                if (System.IO.File.Exists(queueFileName))
+                if (deleteQueue && System.IO.File.Exists(queueFileName))
                 {
                     System.IO.File.Delete(queueFileName);
                 }
@@ -93,11 +98,11 @@ namespace Sign.Views
             }
         }
         /// <summary>
-        /// This also deletes the queue file, not only the log.
+        /// Deletes only the log; queued unsent jobs stay.
         /// </summary>
         void ClearLogFile(object sender, EventArgs e)
         {
-            deleteLogFile();
+            deleteLogFile(false);
         }
 
         void ShowLogButtons()

@@ -37,9 +37,9 @@ namespace Sign.Views.Login
 
         protected override bool OnBackButtonPressed()
         {
-            // Back on the login page closes the app instead of navigating; returning true stops
-            // the default handling.
-            System.Diagnostics.Process.GetCurrentProcess().CloseMainWindow();
+            // Back on the login page sends the app to the background instead of navigating;
+            // returning true stops the default handling.
+            DependencyService.Get<IMinimizeAppService>().MinimizeApp();
             return true;
         }
 
