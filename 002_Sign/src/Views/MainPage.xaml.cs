@@ -227,7 +227,7 @@ namespace Sign.Views
                     {
                         strConnectionString = await FSMOnline.Request<string>(FSMOnline.Methods.GET, "unterschriften/connectionstring/" + strSubscription);
                         strLastConnectionString = strConnectionString;
-                        // Only a string that came is cached, so a failed request is made again on the retry.
+                        // Only a string that arrived counts as obtained, so a failed request is made again on the retry.
                         if (!string.IsNullOrEmpty(strConnectionString))
                             lastConnectionStringObtained = DateTime.Now;
                     }
