@@ -19,7 +19,7 @@ namespace Sign.Services
     /// </summary>
     public class DocProcessManager
     {
-        const string DemoContractJobId = "8a6ed771-27e3-4133-87f3-6a438e7fea83";
+        public const string DemoContractJobId = "8a6ed771-27e3-4133-87f3-6a438e7fea83";
 
         SignServiceBusMessage message;
         readonly string studentToken;

@@ -83,7 +83,7 @@ namespace Sign.Views
         {
             var signServiceBusMessage = new SignServiceBusMessage()
             {
-                JobId = "8a6ed771-27e3-4133-87f3-6a438e7fea83",
+                JobId = DocProcessManager.DemoContractJobId,
                 FormId = "c0bb10bc-ea61-48db-aab2-429c4d9d6bb5",
                 PadId = Preferences.Get("padId", ""),
                 SignatureId = "",
@@ -497,7 +497,7 @@ namespace Sign.Views
             }
 
             //It is a demo contract message, so do not look for this message in the api
-            if ("8a6ed771-27e3-4133-87f3-6a438e7fea83" == id) {
+            if (DocProcessManager.DemoContractJobId == id) {
                 return true;
             }
 

@@ -27,9 +27,9 @@ namespace Sign.Views.DocProcess
         {
             var stream = await spvSignature.GetImageStreamAsync(SignatureImageFormat.Png);
             var service = DependencyService.Get<IImageService>();
-            // The captured image is centred to 677x151, the same size the XAML requests for the
-            // pad.
-            var finalStream = service.CenterImage(stream, 677,151);
+            // The captured image is centred to the signature size, the same size the XAML requests
+            // for the pad.
+            var finalStream = service.CenterImage(stream, (int)manager.SignatureSize.Width, (int)manager.SignatureSize.Height);
             manager.SetPrivacyConsentSignature(finalStream);
             await Navigation.PushAsync(new ConfirmPage(manager));
         }

@@ -39,7 +39,7 @@ namespace Sign.Views.DocProcess
             // Cropped to the drawn strokes on a transparent background, then centred into a canvas
             // the size of the pad's requested width and height.
             var signature = await spvSignature.GetImageStreamAsync(SignatureImageFormat.Png, true, true);
-            Stream imageStream = DependencyService.Get<IImageService>().CenterImage(signature, 677, 151);
+            Stream imageStream = DependencyService.Get<IImageService>().CenterImage(signature, (int)manager.SignatureSize.Width, (int)manager.SignatureSize.Height);
 
             manager.SetSignature(imageStream);
 

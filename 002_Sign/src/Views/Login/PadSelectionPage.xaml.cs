@@ -109,7 +109,7 @@ namespace Sign.Views.Login
 			Pad pad = result.ViewModel;
 
 			// An all-zero Id counts as a failed registration, the same as a missing pad or Id.
-			if (pad == null || pad.Id == null || pad.Id == "00000000-0000-0000-0000-000000000000")
+			if (pad == null || pad.Id == null || pad.Id == Guid.Empty.ToString())
 			{
 				await App.Current.MainPage.DisplayAlert("Anlegen des Pads fehlgeschlagen", "Das Pad konnte nicht registriert werden. Möglicherweise existiert bereits ein Pad mit dem gleichen Pad-Namen.", "OK");
 				await DoAddPad();
