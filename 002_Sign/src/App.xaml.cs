@@ -64,7 +64,7 @@ namespace Sign
                 // Split on a leading '/' yields an empty first element, so index 3 is the third
                 // path segment; for "/a/b/token" parts is ["", "a", "b", "token"] and the token is
                 // "token".
-                lastSegment = parts[4 - 1]; // Access the 4th element
+                lastSegment = parts[3];
             }
 
             LoggingService.Log("App.OnAppLinkRequestReceived: token extracted: " + lastSegment);

@@ -82,7 +82,7 @@ namespace Sign.Droid.Services
 
 			int newWidth, newHeight;
 
-			var aspectRatio = (float)originalWidth / (float)originalHeight;
+			var aspectRatio = (float)originalWidth / originalHeight;
 
 			// Fit inside the box keeping proportions: if the box is relatively wider than the
 			// image, height is the limit. Example: a 400x200 image into 300x300 gives ratio 1 < 2,
